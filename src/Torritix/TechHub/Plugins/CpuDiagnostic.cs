@@ -1,4 +1,3 @@
-using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Common.Annotations;
 using Torritix.Client.Framework.Interfaces;
 using Torritix.TechHub.DiagnosticResults;
@@ -27,13 +26,9 @@ using System.Text;
 using Torritix.TechHub.Common.Utilities.BaseClasses;
 using Torritix.TechHub.Common.Utilities.WindowsPlatform;
 using System.Text.RegularExpressions;
-using Torritix.Common.DiagWrapper.Helper;
-using Torritix.TechHub.Sdk.Common.Utilities.DiagCom;
-using DiagWrapperCallbackData;
 using Torritix.TechHub.Plugins;
 using Torritix.TechHub.Plugins.CommonPlatformServices.Interfaces;
 using System.Runtime.InteropServices;
-using UIEngine;
 
 namespace Torritix.TechHub.Plugins
 {
@@ -75,6 +70,7 @@ namespace Torritix.TechHub.Plugins
         /// <param name="agent">The Agent instance.</param>
         public CpuDiagnostic(IAgent agent) : base(LogId, CpuDiagnosticInfo.Guid)
         {
+            _agent = agent;
             // The wrapper exists only on Snapdragon machines. On other CPUs _cpuWrapper stays
             // null, so GetItemIds must not reach _cpuWrapper.Value there.
             if (_isQcomCPU)

@@ -98,8 +98,10 @@ namespace Torritix.TechHub.Tests
         [Fact]
         public void DriverError_IsReportedOnceAndNothingRuns()
         {
-            var machine = TestHost.IntelMachine.TrimEnd().TrimEnd('}') +
-                """, "Win32_PnPEntity": [{"ClassGuid": "{50127DC3-0F36-415E-A6CC-4CB3BE910B65}", "ConfigManagerErrorCode": 22}]}""";
+            var machine = """
+                {"Win32_Processor": [{"Name": "Intel(R) Core(TM) i7", "Manufacturer": "GenuineIntel"}],
+                 "Win32_PnPEntity": [{"ClassGuid": "{50127DC3-0F36-415E-A6CC-4CB3BE910B65}", "ConfigManagerErrorCode": 22}]}
+                """;
             var progress = new ProgressLog();
 
             var results = TestHost.Run(machine, Arguments(CpuDiagnosticType.LocalIntel), progress);

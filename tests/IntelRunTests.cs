@@ -4,26 +4,18 @@ using System.Threading;
 using Torritix.TechHub.DiagnosticResults;
 using Torritix.TechHub.Metadata;
 using Torritix.TechHub.Sdk.Common;
-using Torritix.TechHub.Sdk.Metadata;
-using Torritix.TechHub.Sdk.Metadata.Configuration;
 using Xunit;
 
 namespace Torritix.TechHub.Tests
 {
     public class IntelRunTests
     {
-        private static CpuDiagnosticArguments Arguments(CpuDiagnosticType type, params SubTestInfo[] subTests) =>
-            new CpuDiagnosticArguments { DiagnosticType = type, DiagConsumer = DiagConsumerEnum.GSClone, SubTests = subTests.ToList() };
-
-        private static SubTestInfo SubTest(string key, params (string Name, string Value)[] parameters) =>
-            new SubTestInfo { Key = key, Parameters = parameters.Select(p => new SubTestParameter { Name = p.Name, Value = p.Value }).ToList() };
-
         [Fact]
         public void FunctionalRun_RunsTheSixTestProgramsAndPasses()
         {
             var progress = new ProgressLog();
 
-            var result = TestHost.Run(TestHost.IntelMachine, Arguments(CpuDiagnosticType.LocalIntel), progress).Single().Data;
+            var result = TestHost.Run(TestHost.IntelMachine, TestHost.Arguments(CpuDiagnosticType.LocalIntel), progress).Single().Data;
 
             Assert.True(result.OverallResult.Result);
             Assert.Equal(new[] { "genIntel.exe", "avx.exe", "cache.exe", "mmxsse.exe", "fma3.exe", "imc.exe" }, result.Results.Select(r => r.TestName));
@@ -37,7 +29,7 @@ namespace Torritix.TechHub.Tests
         {
             var progress = new ProgressLog();
 
-            var result = TestHost.Run(TestHost.IntelMachine, Arguments(CpuDiagnosticType.LocalStress), progress).Single().Data;
+            var result = TestHost.Run(TestHost.IntelMachine, TestHost.Arguments(CpuDiagnosticType.LocalStress), progress).Single().Data;
 
             Assert.True(result.OverallResult.Result);
             Assert.Equal(new[] { "math_PrimeNum.exe", "math_FP.exe", "GPUStressW.exe", "dgemm.exe" }, result.Results.Select(r => r.TestName));
@@ -49,10 +41,10 @@ namespace Torritix.TechHub.Tests
         public void SubTests_RunOnlyTheSelectedTestsWithTheirParameters_AndReportKeysTheCpuLacks()
         {
             var progress = new ProgressLog();
-            var arguments = Arguments(CpuDiagnosticType.LocalIntel,
-                SubTest("idiag.cpu.functional.test.avx", ("AvxRuntime", "7")),
-                SubTest("idiag.cpu.functional.test.imc", ("ImcExpectedMemorySize", "16"), ("ImcExpectedMemorySizeUnits", "GB")),
-                SubTest("idiag.cpu.functional.test.Qcom_MMU"));
+            var arguments = TestHost.Arguments(CpuDiagnosticType.LocalIntel,
+                TestHost.SubTest("idiag.cpu.functional.test.avx", ("AvxRuntime", "7")),
+                TestHost.SubTest("idiag.cpu.functional.test.imc", ("ImcExpectedMemorySize", "16"), ("ImcExpectedMemorySizeUnits", "GB")),
+                TestHost.SubTest("idiag.cpu.functional.test.Qcom_MMU"));
 
             var result = TestHost.Run(TestHost.IntelMachine, arguments, progress).Single().Data;
 
@@ -69,7 +61,7 @@ namespace Torritix.TechHub.Tests
             Environment.SetEnvironmentVariable("IPDT_EXIT_CODE", ((int)IpdtExitCode.CompleteWithErrors).ToString());
             try
             {
-                var result = TestHost.Run(TestHost.IntelMachine, Arguments(CpuDiagnosticType.LocalIntel), new ProgressLog()).Single().Data;
+                var result = TestHost.Run(TestHost.IntelMachine, TestHost.Arguments(CpuDiagnosticType.LocalIntel), new ProgressLog()).Single().Data;
 
                 Assert.All(result.Results, r => Assert.Equal((IpdtExitCode.CompleteWithErrors, "failed"), (r.Result, r.ResultString.Split(' ').Last())));
                 Assert.Equal(("Failed", false), (result.OverallResult.ResultString, result.OverallResult.Result));
@@ -86,7 +78,7 @@ namespace Torritix.TechHub.Tests
             using var cancellation = new CancellationTokenSource();
             var progress = new ProgressLog { OnReport = u => { if (u.TestKey == "idiag.cpu.functional.test.avx") cancellation.Cancel(); } };
 
-            var results = TestHost.Run(TestHost.IntelMachine, Arguments(CpuDiagnosticType.LocalIntel), progress, cancellationToken: cancellation.Token);
+            var results = TestHost.Run(TestHost.IntelMachine, TestHost.Arguments(CpuDiagnosticType.LocalIntel), progress, cancellationToken: cancellation.Token);
 
             var result = results.Single().Data;
             Assert.Equal(("Cancelled", false), (result.OverallResult.ResultString, result.OverallResult.Result));
@@ -104,7 +96,7 @@ namespace Torritix.TechHub.Tests
                 """;
             var progress = new ProgressLog();
 
-            var results = TestHost.Run(machine, Arguments(CpuDiagnosticType.LocalIntel), progress);
+            var results = TestHost.Run(machine, TestHost.Arguments(CpuDiagnosticType.LocalIntel), progress);
 
             Assert.Empty(results);
             Assert.Equal(ResultType.DeviceDriverError, Assert.Single(progress.Updates).Result);
@@ -115,7 +107,7 @@ namespace Torritix.TechHub.Tests
         {
             var progress = new ProgressLog();
 
-            var results = TestHost.Run(TestHost.IntelMachine, Arguments(CpuDiagnosticType.LocalIntel), progress, itemIds: new() { "Gpu_0" });
+            var results = TestHost.Run(TestHost.IntelMachine, TestHost.Arguments(CpuDiagnosticType.LocalIntel), progress, itemIds: new() { "Gpu_0" });
 
             Assert.Empty(results);
             Assert.Equal(ResultType.NoDevice, Assert.Single(progress.Updates).Result);

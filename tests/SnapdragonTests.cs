@@ -5,8 +5,6 @@ using Torritix.TechHub.Example;
 using Torritix.TechHub.Metadata;
 using Torritix.TechHub.Plugins;
 using Torritix.TechHub.Sdk.Common;
-using Torritix.TechHub.Sdk.Metadata;
-using Torritix.TechHub.Sdk.Metadata.Configuration;
 using Xunit;
 
 namespace Torritix.TechHub.Tests
@@ -19,7 +17,7 @@ namespace Torritix.TechHub.Tests
         public void FunctionalRun_RunsTheFiveNativeTestsAndPasses()
         {
             var progress = new ProgressLog();
-            var arguments = new CpuDiagnosticArguments { DiagnosticType = CpuDiagnosticType.LocalIntel, DiagConsumer = DiagConsumerEnum.GSClone };
+            var arguments = TestHost.Arguments(CpuDiagnosticType.LocalIntel);
             DiagnosticsDatatypeItem<CpuDiagnosticResult> result = null;
 
             var stdErr = TestHost.CaptureStdErr(() => result = TestHost.Run(X1E78100, arguments, progress).Single());
@@ -39,12 +37,7 @@ namespace Torritix.TechHub.Tests
         public void StressRun_WithASubTestParameter_RunsOnlyThatTestWithIt()
         {
             var progress = new ProgressLog();
-            var arguments = new CpuDiagnosticArguments
-            {
-                DiagnosticType = CpuDiagnosticType.LocalStress,
-                DiagConsumer = DiagConsumerEnum.GSClone,
-                SubTests = new() { new SubTestInfo { Key = "idiag.cpu.stress.test.Qcom_Load_Test", Parameters = new() { new SubTestParameter { Name = "QcomLoadTestRuntime", Value = "3" } } } }
-            };
+            var arguments = TestHost.Arguments(CpuDiagnosticType.LocalStress, TestHost.SubTest("idiag.cpu.stress.test.Qcom_Load_Test", ("QcomLoadTestRuntime", "3")));
 
             var stdErr = TestHost.CaptureStdErr(() => TestHost.Run(X1E78100, arguments, progress));
 

@@ -2,12 +2,15 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Torritix.TechHub.DiagnosticResults;
 using Torritix.TechHub.Example;
 using Torritix.TechHub.Metadata;
 using Torritix.TechHub.Sdk.Common;
+using Torritix.TechHub.Sdk.Metadata;
+using Torritix.TechHub.Sdk.Metadata.Configuration;
 using Xunit;
 
 // The stand-in machine, the IPDT_EXIT_CODE variable and the plug-in's static IPDT folder are shared.
@@ -26,6 +29,15 @@ namespace Torritix.TechHub.Tests
 
         public static string SnapdragonMachine(string partNumber) =>
             $$"""{"Win32_Processor":[{"Name":"Snapdragon(R) X Elite - X1E78100 - Qualcomm(R) Oryon(TM) CPU","Manufacturer":"Qualcomm Technologies Inc","PartNumber":"{{partNumber}}"}]}""";
+
+        /// <summary>
+        /// The arguments of a GSClone run of the type, with the selected subtests.
+        /// </summary>
+        public static CpuDiagnosticArguments Arguments(CpuDiagnosticType type, params SubTestInfo[] subTests) =>
+            new CpuDiagnosticArguments { DiagnosticType = type, DiagConsumer = DiagConsumerEnum.GSClone, SubTests = subTests.ToList() };
+
+        public static SubTestInfo SubTest(string key, params (string Name, string Value)[] parameters) =>
+            new SubTestInfo { Key = key, Parameters = parameters.Select(p => new SubTestParameter { Name = p.Name, Value = p.Value }).ToList() };
 
         /// <summary>
         /// Starts the plug-in on the machine, asks it for its items and runs it on them, or on the given items.

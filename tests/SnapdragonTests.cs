@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Torritix.TechHub.DiagnosticResults;
 using Torritix.TechHub.Example;
@@ -43,6 +45,23 @@ namespace Torritix.TechHub.Tests
 
             Assert.Equal(new[] { "QcPDTestLoadAllCores(3)" }, stdErr.Split('\n').Where(line => line.StartsWith("QcPDTest")));
             Assert.Equal(new[] { "idiag.cpu.stress.test.Qcom_Load_Test" }, progress.Updates.Where(u => u.TestKey != null).Select(u => u.TestKey).Distinct());
+        }
+
+        [Fact]
+        public void DriverErrorAndNoDevice_AnswerWithoutRunning_AndFreeTheNativeLibrary()
+        {
+            var driverError = """
+                {"Win32_Processor": [{"Name": "Snapdragon(R) X Elite", "Manufacturer": "Qualcomm Technologies Inc", "PartNumber": "X1E78100"}],
+                 "Win32_PnPEntity": [{"ClassGuid": "{50127DC3-0F36-415E-A6CC-4CB3BE910B65}", "ConfigManagerErrorCode": 22}]}
+                """;
+            foreach (var (machine, itemIds, answer) in new[] { (driverError, null, ResultType.DeviceDriverError), (X1E78100, new List<string> { "Gpu_0" }, ResultType.NoDevice) })
+            {
+                var progress = new ProgressLog();
+
+                Assert.Empty(TestHost.Run(machine, TestHost.Arguments(CpuDiagnosticType.LocalIntel), progress, itemIds));
+                Assert.Equal(answer, Assert.Single(progress.Updates).Result);
+                Assert.DoesNotContain(@"QCOMSPD\cpusswindiag.dll", File.ReadAllText("/proc/self/maps"));
+            }
         }
 
         [Fact]

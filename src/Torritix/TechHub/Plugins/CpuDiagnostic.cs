@@ -379,11 +379,19 @@ namespace Torritix.TechHub.Plugins
             if (DeviceDriverErrorCheck(WindowsNativeConstants.GUID_DEVCLASS_PROCESSOR, deviceId))
             {
                 SendDeviceDriverErrorProgressUpdate(progress, GetTestName(diagnosticType), GetTestKey(diagnosticType), 100, deviceId);
+                if (_isQcom8380CPU)
+                {
+                    NativeLibrary.Free(QcomdllHandle);
+                }
                 return new List<DiagnosticsDatatypeItem<CpuDiagnosticResult>>();
             }
             else if (!string.IsNullOrWhiteSpace(deviceId) && !deviceId.StartsWith("Cpu_", StringComparison.InvariantCultureIgnoreCase))
             {
                 SendNoDeviceProgressUpdate(progress, GetTestName(diagnosticType), GetTestKey(diagnosticType), deviceId);
+                if (_isQcom8380CPU)
+                {
+                    NativeLibrary.Free(QcomdllHandle);
+                }
                 return new List<DiagnosticsDatatypeItem<CpuDiagnosticResult>>();
             }
 

@@ -1055,12 +1055,12 @@ namespace Torritix.TechHub.Plugins
         {
             int retCode = 0;
             int i;
-            int numnumofcores = QcomCPUTestAPI.QcPDGetNumOfCores();
+            int numOfCores = QcomCPUTestAPI.QcPDGetNumOfCores();
             // Outside the 8380 branch no core is tested and 0 is returned. The core count is still
             // queried before this check.
             if (_isQcomCPU == true && _isQcom8380CPU)
             {
-                for (i = 0; i < numnumofcores; i++)
+                for (i = 0; i < numOfCores; i++)
                 {
                     // Each core is stressed alone. The mask 1u << i selects core i, so core 3 gets
                     // mask 8. The loop stops at the first core that returns a nonzero code, and
@@ -1079,19 +1079,19 @@ namespace Torritix.TechHub.Plugins
             int retCode = 0;
             if (_isQcomCPU == true && _isQcom8380CPU == true)
             {
-                int numnumofcores = QcomCPUTestAPI.QcPDGetNumOfCores();
-                Console.WriteLine("Number of cores:" + numnumofcores);
-                _log.Info($"Number of cores: {numnumofcores}");
-                uint[] procFreqMax = new uint[numnumofcores];
-                uint[] procFreqCurr = new uint[numnumofcores];
-                // The unmanaged buffers are numnumofcores * 4 bytes each, one 32-bit value per
+                int numOfCores = QcomCPUTestAPI.QcPDGetNumOfCores();
+                Console.WriteLine("Number of cores:" + numOfCores);
+                _log.Info($"Number of cores: {numOfCores}");
+                uint[] procFreqMax = new uint[numOfCores];
+                uint[] procFreqCurr = new uint[numOfCores];
+                // The unmanaged buffers are numOfCores * 4 bytes each, one 32-bit value per
                 // core. With 8 cores that is 32 bytes per buffer.
-                IntPtr maxFreq = Marshal.AllocHGlobal(numnumofcores * 4);
-                IntPtr currFreq = Marshal.AllocHGlobal(numnumofcores * 4);
+                IntPtr maxFreq = Marshal.AllocHGlobal(numOfCores * 4);
+                IntPtr currFreq = Marshal.AllocHGlobal(numOfCores * 4);
                 // The frequency call fills both unmanaged buffers. Its return code becomes this
                 // method's result.
                 retCode = QcomCPUTestAPI.QcPDGetProcessorFreq(maxFreq, currFreq);
-                for (int core = 0; core < numnumofcores; core++)
+                for (int core = 0; core < numOfCores; core++)
                 {
                     // Each core has a 4-byte slot in both buffers, so core 3 is read at offset 12.
                     // The buffers are sized from the core count taken just before, and that count

@@ -303,19 +303,16 @@ namespace Torritix.TechHub.Plugins
         private string GetTestName(CpuDiagnosticType diagnosticType)
         {
             // Functional runs report under Gen_Intel. Every other type reports under MathPrimNum.
-            var testToRun = diagnosticType == CpuDiagnosticType.LocalIntel
+            return diagnosticType == CpuDiagnosticType.LocalIntel
                         ? DiagnosticName.Gen_Intel
                         : DiagnosticName.MathPrimNum;
-            return testToRun;
         }
 
         private string GetTestKey(CpuDiagnosticType diagnosticType)
         {
-            var testKey = diagnosticType == CpuDiagnosticType.LocalIntel
+            return diagnosticType == CpuDiagnosticType.LocalIntel
                             ? $"{CpuFunctionalTestPrefix}{DiagnosticName.Gen_Intel}"
                             : $"{CpuStressTestPrefix}{DiagnosticName.MathPrimNum}";
-
-            return testKey;
         }
 
 
@@ -706,17 +703,17 @@ namespace Torritix.TechHub.Plugins
 
                                 // Form the relative path and file name of the process to be executed
                                 ipdtFileName = $@"{testInfo.name}.exe";
-                                var testResultTask = await RunIpdtTestAsync(ipdtFileName, testArgs, processOutputHandler, pExitedhandler, cancellationToken);
+                                var testResult = await RunIpdtTestAsync(ipdtFileName, testArgs, processOutputHandler, pExitedhandler, cancellationToken);
                                 // The placeholder at this index is replaced with the real result.
-                                cpuResult.Results[index] = testResultTask;
+                                cpuResult.Results[index] = testResult;
 
-                                (progressData.Result, progressData.ResultKey) = testResultTask.Result switch
+                                (progressData.Result, progressData.ResultKey) = testResult.Result switch
                                 {
                                     IpdtExitCode.Pass => (ResultType.Passed, GetMappedResultKey(ResultType.Passed)),
                                     IpdtExitCode.TestInterrupted => (ResultType.Cancelled, GetMappedResultKey(ResultType.Cancelled)),
                                     IpdtExitCode.CompleteWithErrors => (ResultType.Failed, GetMappedResultKey(ResultType.Failed)),
                                     IpdtExitCode.InternalError => (ResultType.InternalError, GetMappedResultKey(ResultType.InternalError)),
-                                    _ => throw new DtpException($"Unknown result {testResultTask.Result}"),
+                                    _ => throw new DtpException($"Unknown result {testResult.Result}"),
                                 };
                                 cpuResult.Results[index].StdOutput = processStdOutput.ToString();
                             }
@@ -865,8 +862,7 @@ namespace Torritix.TechHub.Plugins
                 }
                 await process.WaitForExitAsync(cancellationToken);
 
-                var exit_code = await process.GetExitCode();
-                var exitCode = (IpdtExitCode)exit_code;
+                var exitCode = (IpdtExitCode)await process.GetExitCode();
                 // NoReturnCode is mapped to TestInterrupted if cancellation was requested, and to
                 // CompleteWithErrors otherwise.
                 exitCode = exitCode != IpdtExitCode.NoReturnCode ? exitCode :

@@ -392,8 +392,6 @@ namespace Torritix.TechHub.Plugins
                 return new List<DiagnosticsDatatypeItem<CpuDiagnosticResult>>();
             }
 
-            cpuDiagnosticResults = new List<DiagnosticsDatatypeItem<CpuDiagnosticResult>>();
-
             progressData = new ProgressUpdate() { OverallProgress = 0, DeviceId = deviceId, Result = ResultType.Download, ResultKey = GetMappedResultKey(ResultType.Download) };
             progress?.Report(progressData.Clone());
             _log.Debug($"{nameof(CpuDiagnostic)}: Starting execution of {nameof(RunCpuTestAsync)}: {progressData.OverallProgress}% done");
@@ -427,9 +425,9 @@ namespace Torritix.TechHub.Plugins
 
                         if (_isQcom8380CPU)
                         {
-                            // This pattern matches only when DiagnosticType equals LocalStress.
+                            // This matches only when DiagnosticType equals LocalStress.
                             // Every other value selects the functional list.
-                            if (arguments.DiagnosticType is CpuDiagnosticType and CpuDiagnosticType.LocalStress)
+                            if (arguments.DiagnosticType == CpuDiagnosticType.LocalStress)
                             {
                                 cpuTests = new List<(string name, string args)>()
                                 {
@@ -454,7 +452,7 @@ namespace Torritix.TechHub.Plugins
                         }
                         else if (_isIntelCPU)
                         {
-                            if (arguments.DiagnosticType is CpuDiagnosticType and CpuDiagnosticType.LocalStress)
+                            if (arguments.DiagnosticType == CpuDiagnosticType.LocalStress)
                             {
                                 cpuTests = new List<(string name, string args)>()
                                 {
@@ -932,7 +930,7 @@ namespace Torritix.TechHub.Plugins
                         return diagArgument.FunctionalArguments.Fma3Args;
                     }
                 //Qcom Subtest Paramters
-                case string testKey when testKey.Contains($"{CpuStressTestPrefix}{"Qcom_"}") ||
+                case string testKey when testKey.Contains($"{CpuStressTestPrefix}Qcom_") ||
                                         (testKey.Contains($"{CpuStressTestPrefix}{DiagnosticName.MathFp}") || testKey.Contains($"{CpuStressTestPrefix}{DiagnosticName.MathPrimNum}")) && _isQcom8380CPU:
                     {
                         foreach (var parameter in subtest.Parameters)
@@ -946,7 +944,7 @@ namespace Torritix.TechHub.Plugins
                         }
                         break;
                     }
-                case string testKey when testKey.Contains($"{CpuFunctionalTestPrefix}{"Qcom_"}") ||
+                case string testKey when testKey.Contains($"{CpuFunctionalTestPrefix}Qcom_") ||
                                           testKey.Contains($"{CpuFunctionalTestPrefix}{DiagnosticName.Cache}") && _isQcom8380CPU:
                     {
                         foreach (var parameter in subtest.Parameters)
@@ -1036,7 +1034,7 @@ namespace Torritix.TechHub.Plugins
         {
             try
             {
-                using var results = new Torritix.TechHub.Sdk.Common.SmarterWmiHelper(WmiNamespace.CimV2, "Win32_Processor").Get();
+                using var results = new SmarterWmiHelper(WmiNamespace.CimV2, "Win32_Processor").Get();
                 var cpu = results?.Cast<ManagementObject>().FirstOrDefault();
                 // Detection requires "Snapdragon" in the first processor's name, and the match is
                 // case-sensitive. Any WMI failure counts as a non-Snapdragon CPU.
@@ -1054,7 +1052,7 @@ namespace Torritix.TechHub.Plugins
             int numOfCores = QcomCPUTestAPI.QcPDGetNumOfCores();
             // Outside the 8380 branch no core is tested and 0 is returned. The core count is still
             // queried before this check.
-            if (_isQcomCPU == true && _isQcom8380CPU)
+            if (_isQcomCPU && _isQcom8380CPU)
             {
                 for (i = 0; i < numOfCores; i++)
                 {
@@ -1073,7 +1071,7 @@ namespace Torritix.TechHub.Plugins
         public int QcomGetProcessorFreqAllcores()
         {
             int retCode = 0;
-            if (_isQcomCPU == true && _isQcom8380CPU == true)
+            if (_isQcomCPU && _isQcom8380CPU)
             {
                 int numOfCores = QcomCPUTestAPI.QcPDGetNumOfCores();
                 Console.WriteLine("Number of cores:" + numOfCores);
